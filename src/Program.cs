@@ -1087,8 +1087,8 @@ namespace ConsoleScratchpad
         }
 
         /// <summary>
-        /// Requests the sale for pNum through a ref struct that the library fills. Any MOP other
-        /// than MOP_DOLLAR is shown as CASH.
+        /// Requests the sale for pNum through a ref struct that the library fills. The MOP field
+        /// holds the sale's tier: TIER_CREDIT is shown as CREDIT, any other tier as CASH.
         /// </summary>
         private static void SaleInfoFunc(int pNum)
         {
@@ -1104,9 +1104,9 @@ namespace ConsoleScratchpad
             message = "Sale Info:\n";
             message += string.Format("\nPump Number: {0}", sale.pumpNum);
             message += string.Format("\nHose Number: {0}", sale.hose);
-            // The label printed comes from the MOP field. It is not the tier, so it does not show
-            // how the sale was paid.
-            if (sale.MOP == (int)MOP_t.MOP_DOLLAR)
+            // The label printed comes from the MOP field, which holds the tier, so it shows how
+            // the sale was paid.
+            if (sale.MOP == (int)TIER_t.TIER_CREDIT)
                 message += "\nMOP: CREDIT";
             else message += "\nMOP: CASH";
             message += string.Format("\nPPU: {0}", sale.salePPU);
