@@ -322,24 +322,25 @@ void GetPumpTotals(pump_totals_struct *totals)
     pthread_mutex_unlock(&lock);
 }
 
-void StopPump(int pNum)
+/* A stopped pump's flow halts until it is resumed. */
+static void set_stopped(int pNum, int stopped)
 {
     pump_t *p;
 
     pthread_mutex_lock(&lock);
     p = configured_pump(pNum);
-    if (p) p->stopped = 1;
+    if (p) p->stopped = stopped;
     pthread_mutex_unlock(&lock);
+}
+
+void StopPump(int pNum)
+{
+    set_stopped(pNum, 1);
 }
 
 void ResumePump(int pNum)
 {
-    pump_t *p;
-
-    pthread_mutex_lock(&lock);
-    p = configured_pump(pNum);
-    if (p) p->stopped = 0;
-    pthread_mutex_unlock(&lock);
+    set_stopped(pNum, 0);
 }
 
 void ShutdownDLL(void)
