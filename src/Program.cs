@@ -661,7 +661,7 @@ namespace ConsoleScratchpad
 
             SampleFunction1();
 
-            int a = echoint(4);
+            echoint(4);
 
             StartPumpControllerThread();
 
@@ -758,35 +758,35 @@ namespace ConsoleScratchpad
                 // 27 is the ESC key char. ESC and '?' both redraw the menu without changing the
                 // pump.
                 case 27:    // ESC - Display Menu
-                case (int) '?':  // '?'
+                case '?':
                     ShowDiagMenu();
                     break;
                 // These keys are matched and ignored, so they do nothing. Any key not listed also
                 // falls through the switch with no effect.
-                case (int) ',':  // ','
+                case ',':
                     break;
-                case (int) '.':  // '.'
-                    break;
-
-                case (int)'/':  // '/'
-                    break;
-                case (int) '0':  // '0'
-                    break;
-                case (int) '9':  // '9'
+                case '.':
                     break;
 
-                case (int) ':':  // ':'
+                case '/':
                     break;
-                case (int) ';':  // ';'
+                case '0':
                     break;
-                case (int) '<':  // '<'
+                case '9':
                     break;
-                case (int) '=':  // '='
+
+                case ':':
                     break;
-                case (int) '>':  // '>'
+                case ';':
+                    break;
+                case '<':
+                    break;
+                case '=':
+                    break;
+                case '>':
                     break;
  
-                case (int)'@':  // '@'
+                case '@':
                     break;
             }
 
@@ -1098,8 +1098,6 @@ namespace ConsoleScratchpad
             sale.pumpNum = pNum;
 
             GetSaleInfo(ref sale);
-
-            int nozzle = sale.hose;
 
             message = "Sale Info:\n";
             message += string.Format("\nPump Number: {0}", sale.pumpNum);
