@@ -35,7 +35,7 @@ namespace ConsoleScratchpad
   
         
       [DllImport("testpielibs", EntryPoint = "SendDeatuh", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void SendDeatuh(int Ptr);
+        private static extern void SendDeauth(int Ptr);
 
         [DllImport("testpielibs", EntryPoint = "PayoutSale", CallingConvention = CallingConvention.Cdecl)]
         private static extern void PayoutSale(int p_num);
@@ -47,7 +47,7 @@ namespace ConsoleScratchpad
         private static extern void ShutdownDLL();
 
         [DllImport("testpielibs", EntryPoint = "GetPumpStaus", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void GetPumpStaus(ref pump_status_struct Ptr);
+        private static extern void GetPumpStatus(ref pump_status_struct Ptr);
 
         [DllImport("testpielibs", EntryPoint = "StopPump", CallingConvention = CallingConvention.Cdecl)]
         private static extern void StopPump(int pNum);
@@ -647,7 +647,7 @@ namespace ConsoleScratchpad
             public char theKey;
             public string MenuOption;
 
-            public DiagMenuEntry(char a, string b) { theKey = a; MenuOption = b; }
+            public DiagMenuEntry(char key, string menuOption) { theKey = key; MenuOption = menuOption; }
         }
 
         static void Main(string[] args)
@@ -1062,7 +1062,7 @@ namespace ConsoleScratchpad
 
             status.pumpNumber = pNum;
 
-            GetPumpStaus(ref status);
+            GetPumpStatus(ref status);
 
 
             message = string.Format("Pump #{0} Status:\n", status.pumpNumber);
@@ -1123,7 +1123,7 @@ namespace ConsoleScratchpad
         {
             pump_totals_struct totals = new pump_totals_struct();
             string message = string.Empty;
-            string t = string.Empty;
+            string typeText = string.Empty;
 
             totals.pumpNumber = pNum;
             totals.hoseNumber = hNum;
@@ -1140,26 +1140,26 @@ namespace ConsoleScratchpad
             switch (totals.totalsType)
             {
                 case '0':
-                    t = "Totals Not Available";
+                    typeText = "Totals Not Available";
                     break;
                 case '1':
-                    t = "Pump Busy";
+                    typeText = "Pump Busy";
                     break;
                 case '2':
-                    t = "Money Totals Only";
+                    typeText = "Money Totals Only";
                     break;
                 case '3':
-                    t = "Cash/Chredit Totals";
+                    typeText = "Cash/Chredit Totals";
                     break;
                 default:
-                    t = "Unknown";
+                    typeText = "Unknown";
                     break;
 
             }
 
             // The cast prints the raw type as a character, matching the character-code cases
             // above.
-            message += string.Format("\nTotals Type: {0} ({1})", t, (char)totals.totalsType);
+            message += string.Format("\nTotals Type: {0} ({1})", typeText, (char)totals.totalsType);
 
             Console.WriteLine(message);
 
