@@ -342,6 +342,7 @@ namespace ConsoleScratchpad
             TIER_CASH = 1
         };
 
+        #endregion Enums
 
         #region Structs
         /// <summary>
@@ -639,7 +640,6 @@ namespace ConsoleScratchpad
         /// 1-based pump selection kept between 1 and MAX_PUMP_NUMBER by the '+' and '-' keys.
         /// </summary>
         private static int CurrentPumpNumber = 1;
-        #endregion Enums
 
 
         private struct DiagMenuEntry
